@@ -1,0 +1,9 @@
+using Dalsalix.Zalvalor.Infrastructure;
+
+namespace Dalsalix.Zalvalor.Security.QueryHandlers
+{
+    public class GetCaptchaQuery : IQuery<GetCaptchaResponse>
+    {
+        public ThrottlingPurposes Purpose { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using Dalsalix.Zalvalor.Infrastructure;
+
+namespace Dalsalix.Zalvalor.Security.QueryHandlers
+{
+    public class HasAccessQueryEx : IQuery<HasAccessQueryResponse>
+    {
+        public string ServiceName { get; set; }
+        public string ActionName { get; set; }
+        public string ControllerName { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Dalsalix.Zalvalor.Security.QueryHandlers
+{
+    public class QueryHandlerMarker
+    {
+    }
+}
