@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Dalsalix.AppSuite.Common;
 using Dalsalix.AppSuite.DataDefination.Core.PrimaryEntities;
+using Dalsalix.AppSuite.DataDefination.Core.PrimaryEntities.PlatformSpecific;
 using Dalsalix.AppSuite.Logger;
 using Dalsalix.AppSuite.RowLevelSecurity.Contracts;
 using Dalsalix.Zalvalor.Infrastructure;

@@ -37,7 +37,7 @@ namespace Dalsalix.Zalvalor.Security.QueryHandlers
 
         private bool BeAnExistingActiveTenantUser(HasAccessQuery query)
         {
-            User user = this.securityQueryRepository.GetUserByUserName(securityContext.UserId);
+            User user = this.securityQueryRepository.GetUserByUserName(securityContext.UserName);
 
 
             if (user == null || !user.Active)
@@ -77,7 +77,7 @@ namespace Dalsalix.Zalvalor.Security.QueryHandlers
 
         private bool BeAnExistingActiveTenantUser(HasAccessQueryEx query)
         {
-            User user = this.securityQueryRepository.GetUserByUserName(securityContext.UserId);
+            User user = this.securityQueryRepository.GetUserByUserName(securityContext.UserName);
 
 
             if (user == null || !user.Active)

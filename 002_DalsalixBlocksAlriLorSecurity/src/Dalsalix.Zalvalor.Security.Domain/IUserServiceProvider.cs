@@ -1,0 +1,7 @@
+namespace Dalsalix.Zalvalor.Security.Domain
+{
+    public interface IUserServiceProvider
+    {
+        UserServiceBase GetUserService(int registeredBy);
+    }
+}
