@@ -151,7 +151,7 @@ namespace Dalsalix.Zalvalor.Security.Tests
             });
             if (extra != null)
             {
-                user.Merge(JObject.FromObject(extra));
+                user.Merge(JObject.FromObject(extra), new JsonMergeSettings { MergeArrayHandling = MergeArrayHandling.Replace });
             }
             Assert.Equal(HttpStatusCode.OK, Command("CreateUser", AdminToken, user).Status);
             var code = MailCode(userName + "@mail.example", "AccountActivation", "AccountActivationUrl");
@@ -178,7 +178,7 @@ namespace Dalsalix.Zalvalor.Security.Tests
         {
             var response = client.SendAsync(request).Result;
             var text = response.Content.ReadAsStringAsync().Result;
-            return new Reply { Status = response.StatusCode, Body = text.StartsWith("{") ? JObject.Parse(text) : new JObject() };
+            return new Reply { Status = response.StatusCode, Json = text.StartsWith("{") || text.StartsWith("[") ? JToken.Parse(text) : null };
         }
 
         public void Dispose()
@@ -191,7 +191,12 @@ namespace Dalsalix.Zalvalor.Security.Tests
     public class Reply
     {
         public HttpStatusCode Status { get; set; }
-        public JObject Body { get; set; }
+        public JToken Json { get; set; }
+
+        public JObject Body
+        {
+            get { return Json as JObject ?? new JObject(); }
+        }
 
         public string Error
         {
