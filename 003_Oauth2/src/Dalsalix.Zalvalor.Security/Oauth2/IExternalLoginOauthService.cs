@@ -4,6 +4,7 @@ namespace Dalsalix.Zalvalor.Security.Oauth2
     {
     }
 
+    /// <summary>ChangeLanguageDomainService takes one; nothing calls a member of it yet.</summary>
     public class ExternalLoginOauthService : IExternalLoginOauthService
     {
     }
