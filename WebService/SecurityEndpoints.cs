@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Threading.Tasks;
 using FluentValidation.Results;
 using Microsoft.Extensions.DependencyInjection;
@@ -159,7 +160,8 @@ namespace Dalsalix.Zalvalor.Security.WebService
             }
             catch (TargetInvocationException exception)
             {
-                throw exception.InnerException;
+                ExceptionDispatchInfo.Capture(exception.InnerException).Throw();
+                throw;
             }
         }
 

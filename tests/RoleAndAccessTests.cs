@@ -88,6 +88,12 @@ namespace Dalsalix.Zalvalor.Security.Tests
                 Assert.Equal(new[] { "ACCESS_DENIED" }, HasAccess(query, service.SiteToken(), "ChangePassword")["Messages"].ToObject<string[]>());
                 Assert.Equal(new[] { "SERVICE_NAME_REQUIRE" }, HasAccess(query, service.AdminToken, "CreateUser", null)["Messages"].ToObject<string[]>());
             }
+
+            var user = service.Query("GetUserById", service.AdminToken, new { UserId = service.UserId("appuser1") }).Body["User"];
+            user["Active"] = false;
+            service.Command("UpdateUser", service.AdminToken, user);
+            Assert.Equal(new[] { "USER_ACCOUNT_DISABLED" }, HasAccess("HasAccess", appUserToken, "ChangePassword")["Messages"].ToObject<string[]>());
+            Assert.Equal(new[] { "USER_ACCOUNT_DISABLED" }, HasAccess("HasAccessEx", appUserToken, "ChangePassword")["Messages"].ToObject<string[]>());
         }
 
         [Fact]

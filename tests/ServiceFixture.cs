@@ -205,7 +205,7 @@ namespace Dalsalix.Zalvalor.Security.Tests
     }
 
     [CollectionDefinition("Service")]
-    public class ServiceCollection : ICollectionFixture<ServiceFixture>
+    public class ServiceTestCollection : ICollectionFixture<ServiceFixture>
     {
     }
 }
