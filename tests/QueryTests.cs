@@ -44,6 +44,7 @@ namespace Dalsalix.Zalvalor.Security.Tests
             {
                 service.CreateActiveUser(name);
             }
+            Assert.Equal(new[] { "pagec", "pageb", "pagea" }, service.Query("GetUsers", service.AdminToken, new { }).Body["Users"].Take(3).Select(u => (string)u["UserName"]));
             var query = new GetUsersQuery { OrderBy = "UserName", SortOrder = SortOrder.Ascending, PageLimit = 2, PageNumber = 1 };
             query.SearchFilters.Add("UserName", "PAGE");
 

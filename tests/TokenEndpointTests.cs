@@ -43,15 +43,19 @@ namespace Dalsalix.Zalvalor.Security.Tests
         [Fact]
         public void PasswordLogInAnswersTokensAndTheUser()
         {
-            var logIn = service.LogIn("Admin", "Admin#2026");
+            var password = service.CreateActiveUser("FirstLogIn");
+            var logIn = service.LogIn("firstlogin", password);
 
             Assert.Equal(HttpStatusCode.OK, logIn.Status);
             Assert.NotNull((string)logIn.Body["refresh_token"]);
             Assert.Equal(ServiceFixture.TenantId, (string)logIn.Body["client_id"]);
-            Assert.Equal("admin", (string)JObject.Parse((string)logIn.Body["user"])["UserName"]);
+            var user = JObject.Parse((string)logIn.Body["user"]);
+            Assert.Equal("FirstLogIn", (string)user["UserName"]);
+            Assert.False((bool)user["EverLoggedIn"]);
             var loggedIn = service.Query("IsLoggedIn", (string)logIn.Body["access_token"], new { });
             Assert.True((bool)loggedIn.Body["IsSuccess"]);
-            Assert.Equal("admin", (string)loggedIn.Body["UserName"]);
+            Assert.Equal("FirstLogIn", (string)loggedIn.Body["UserName"]);
+            Assert.True((bool)JObject.Parse((string)service.LogIn("FirstLogIn", password).Body["user"])["EverLoggedIn"]);
         }
 
         [Fact]

@@ -4,6 +4,7 @@ using Dalsalix.AppSuite.Common;
 using Dalsalix.AppSuite.DataDefination.Core.PrimaryEntities;
 using Dalsalix.Zalvalor.Infrastructure;
 using Dalsalix.Zalvalor.Security.Oauth2;
+using Newtonsoft.Json;
 
 namespace Dalsalix.Zalvalor.Security.WebService
 {
@@ -33,7 +34,8 @@ namespace Dalsalix.Zalvalor.Security.WebService
 
         public void UpdateUserLogInInformation(string userId, string tenantId)
         {
-            var user = Find<User>(Users, u => u.ItemId == userId && u.TenantId == tenantId);
+            // A copy: the stored user, as read before this log-in, is what the token endpoint answers.
+            var user = JsonConvert.DeserializeObject<User>(JsonConvert.SerializeObject(Find<User>(Users, u => u.ItemId == userId && u.TenantId == tenantId)));
             if (user != null)
             {
                 user.LogInCount++;

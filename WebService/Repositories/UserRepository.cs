@@ -1,3 +1,4 @@
+using System;
 using System.Threading.Tasks;
 using Dalsalix.AppSuite.DataDefination.Core.PrimaryEntities;
 using Dalsalix.AppSuite.DataDefination.Core.PrimaryEntities.PlatformSpecific;
@@ -15,6 +16,10 @@ namespace Dalsalix.Zalvalor.Security.WebService
 
         public void CreateUser(User user)
         {
+            if (user.CreateDate == default(DateTime))
+            {
+                user.CreateDate = DateTime.UtcNow;
+            }
             Insert(Users, user);
         }
 
