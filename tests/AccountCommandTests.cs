@@ -46,6 +46,12 @@ namespace Dalsalix.Zalvalor.Security.Tests
             var password = service.CreateActiveUser("created");
 
             Assert.Equal(HttpStatusCode.OK, service.LogIn("created", password).Status);
+            service.CreateActiveUser("createdtwin");
+            Assert.NotEqual((string)service.Stored("Users").First(u => (string)u["UserName"] == "createdtwin")["Password"],
+                (string)service.Stored("Users").First(u => (string)u["UserName"] == "created")["Password"]);
+            var activatedCode = service.MailCode("created@mail.example", "AccountActivated", "AccountActivationUrl");
+            Assert.Equal("Request expired", (string)service.Command("ActivateAccount", service.SiteToken(),
+                new { AccountActivationCode = activatedCode, NewPassword = "Taken#2026" }).Body["ErrorMessage"]);
             var stored = service.Stored("Users").First(u => (string)u["UserName"] == "created");
             Assert.Equal(new[] { "appuser", "anonymous" }, stored["Roles"].ToObject<string[]>());
             Assert.Contains(service.Stored("Persons"), p => (string)p["UserId"] == (string)stored["ItemId"]);
@@ -59,6 +65,7 @@ namespace Dalsalix.Zalvalor.Security.Tests
             var code = service.MailCode("weakling@mail.example", "AccountActivation", "AccountActivationUrl");
 
             var weak = service.Command("ActivateAccount", service.SiteToken(), new { AccountActivationCode = code, NewPassword = "weak" });
+            Assert.Equal(HttpStatusCode.BadRequest, service.Command("ActivateAccount", service.SiteToken(), new { AccountActivationCode = code, NewPassword = "secret#2026" }).Status);
             var unknown = service.Command("ActivateAccount", service.SiteToken(), new { AccountActivationCode = "unknown", NewPassword = "Secret#2026" });
 
             Assert.Equal(HttpStatusCode.BadRequest, weak.Status);
@@ -71,8 +78,10 @@ namespace Dalsalix.Zalvalor.Security.Tests
         {
             var siteToken = service.SiteToken();
             Assert.Equal(HttpStatusCode.BadRequest, service.Command("CreateUser", siteToken, NewUser("selfweak", 2, "weak")).Status);
+            Assert.Equal(HttpStatusCode.BadRequest, service.Command("CreateUser", siteToken, NewUser("selfcase", 2, "signed#2026")).Status);
             Assert.Equal(HttpStatusCode.OK, service.Command("CreateUser", siteToken, NewUser("selfsigned", 2, "Signed#2026")).Status);
             Assert.Equal("email_not_verified", service.LogIn("selfsigned", "Signed#2026").Error);
+            Assert.False(service.HashedWithTheCommonSaltAlone("selfsigned", "Signed#2026"));
 
             var code = service.MailCode("selfsigned@mail.example", "VerifyEmail", "EmailVerification.PageUrl");
             Assert.Equal(HttpStatusCode.OK, service.Command("VerifyEmail", siteToken, new { AccountId = code }).Status);
@@ -89,6 +98,17 @@ namespace Dalsalix.Zalvalor.Security.Tests
 
             Assert.Equal(HttpStatusCode.BadRequest, social.Status);
             Assert.Contains("The user creation is not supported by the tenant", social.Body["ErrorMessages"].ToObject<string[]>());
+            var tenant = TenantRepository.Current.GetTenantByID(ServiceFixture.TenantId);
+            tenant.SupportedUserRegistrationsStrategies = new[] { "2" };
+            try
+            {
+                Assert.Contains("The user creation is not supported by the tenant",
+                    service.Command("CreateUser", service.AdminToken, NewUser("byadmin", 1)).Body["ErrorMessages"].ToObject<string[]>());
+            }
+            finally
+            {
+                tenant.SupportedUserRegistrationsStrategies = new[] { "1", "2" };
+            }
         }
 
         [Fact]
@@ -120,6 +140,12 @@ namespace Dalsalix.Zalvalor.Security.Tests
             Assert.Equal(new[] { "appuser", "manager" }, stored["Roles"].ToObject<string[]>());
             Assert.False((bool)stored["EmailVarified"]);
             Assert.NotNull(service.Mail("renamed@mail.example", "AccountActivation"));
+
+            Assert.Equal(HttpStatusCode.OK, service.Command("UpdateUser", service.AdminToken,
+                new { ItemId = (string)stored["ItemId"], DisplayName = "Partly Renamed", Active = true }).Status);
+            stored = service.Stored("Users").First(u => (string)u["UserName"] == "updated");
+            Assert.Equal(new[] { "Partly Renamed", "updated", "tester", "renamed@mail.example" },
+                new[] { "DisplayName", "FirstName", "LastName", "Email" }.Select(p => (string)stored[p]));
         }
 
         [Fact]
@@ -143,12 +169,16 @@ namespace Dalsalix.Zalvalor.Security.Tests
 
             Assert.Equal("Old password not matched",
                 (string)service.Command("ChangePassword", token, new { OldPassword = "Wrong#2026", NewPassword = "Changed#2026" }).Body["ErrorMessage"]);
+            Assert.Equal(HttpStatusCode.BadRequest, service.Command("ChangePassword", token, new { OldPassword = password, NewPassword = "changed#2026" }).Status);
             Assert.Equal(HttpStatusCode.OK, service.Command("ChangePassword", token, new { OldPassword = password, NewPassword = "Changed#2026" }).Status);
+            Assert.False(service.HashedWithTheCommonSaltAlone("changer", "Changed#2026"));
 
             Assert.Equal(HttpStatusCode.OK, service.LogIn("changer", "Changed#2026").Status);
             Assert.Equal("invalid_grant", service.Token("grant_type", "refresh_token", "refresh_token", (string)otherSession.Body["refresh_token"],
                 "client_id", ServiceFixture.TenantId).Error);
-            Assert.NotNull(service.Mail("changer@mail.example", "PasswordChanged"));
+            var changedCode = service.MailCode("changer@mail.example", "PasswordChanged", "AccountActivationUrl");
+            Assert.Equal("Request expired", (string)service.Command("ActivateAccount", service.SiteToken(),
+                new { AccountActivationCode = changedCode, NewPassword = "Taken#2026" }).Body["ErrorMessage"]);
         }
 
         [Fact]
@@ -162,7 +192,9 @@ namespace Dalsalix.Zalvalor.Security.Tests
 
             Assert.True((bool)service.Query("RecoverAccountCodeCheck", siteToken, new { RecoverAccountCode = code }).Body["CodeValid"]);
             Assert.Equal(HttpStatusCode.BadRequest, service.Command("ResetPassword", siteToken, new { RecoverAccountCode = code, NewPassword = "weak" }).Status);
+            Assert.Equal(HttpStatusCode.BadRequest, service.Command("ResetPassword", siteToken, new { RecoverAccountCode = code, NewPassword = "reset#2026" }).Status);
             Assert.Equal(HttpStatusCode.OK, service.Command("ResetPassword", siteToken, new { RecoverAccountCode = code, NewPassword = "Reset#2026" }).Status);
+            Assert.False(service.HashedWithTheCommonSaltAlone("recovered", "Reset#2026"));
 
             Assert.Equal(HttpStatusCode.OK, service.LogIn("recovered", "Reset#2026").Status);
             Assert.False((bool)service.Query("RecoverAccountCodeCheck", siteToken, new { RecoverAccountCode = code }).Body["CodeValid"]);

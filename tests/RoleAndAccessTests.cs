@@ -63,6 +63,8 @@ namespace Dalsalix.Zalvalor.Security.Tests
             var userId = service.UserId("promoted");
 
             Assert.Equal("User does not exist", (string)service.Command("CreateUserRoleMap", service.AdminToken, new { UserId = "unknown", RoleId = "admin-role" }).Body["ErrorMessage"]);
+            Assert.Equal("Role id require", (string)service.Command("CreateUserRoleMap", service.AdminToken, new { UserId = userId, RoleId = "" }).Body["ErrorMessage"]);
+            Assert.Equal("Role does not exist", (string)service.Command("CreateUserRoleMap", service.AdminToken, new { UserId = userId, RoleId = "unknown-role" }).Body["ErrorMessage"]);
             Assert.Equal(HttpStatusCode.OK, service.Command("CreateUserRoleMap", service.AdminToken, new { UserId = userId, RoleId = "admin-role" }).Status);
             Assert.Contains("admin", JObject.Parse((string)service.LogIn("promoted", password).Body["user"])["Roles"].ToObject<string[]>());
 

@@ -11,6 +11,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using Dalsalix.AppSuite.Common;
 using Dalsalix.Zalvalor.Security.WebService;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -159,6 +160,13 @@ namespace Dalsalix.Zalvalor.Security.Tests
                 new { AccountActivationCode = code, NewPassword = "Secret#2026", PhoneNumber = phoneNumber, CountryCode = countryCode });
             Assert.Equal(HttpStatusCode.OK, activated.Status);
             return "Secret#2026";
+        }
+
+        /// <summary>Whether the user's stored hash is that of the password with the common salt alone, as every user's would be.</summary>
+        public bool HashedWithTheCommonSaltAlone(string userName, string password)
+        {
+            var stored = (string)Stored("Users").First(u => (string)u["UserName"] == userName)["Password"];
+            return stored == new PasswordUtility(null).Hash(password, "zalvalor-common-salt");
         }
 
         public string UserId(string userName)

@@ -18,6 +18,7 @@ namespace Dalsalix.Zalvalor.Security.Domain
 
         public const int Old_Pasword_Require = 01;
         public const int Old_Password_Not_Matched = 02;
+        public const int User_Not_Logged_In = 03;
 
         private string GetErrorCode(int errorCode)
         {
@@ -34,7 +35,7 @@ namespace Dalsalix.Zalvalor.Security.Domain
             this.tenantRepository = tenantRepository;
             this.securityContext = securityContextProvider.GetSecurityContext();
             this.appSettings = appSettings;
-            RuleFor(u => u.OldPassword).Must(BeALoggedInUser).WithErrorCode(GetErrorCode(Old_Password_Not_Matched))
+            RuleFor(u => u.OldPassword).Must(BeALoggedInUser).WithErrorCode(GetErrorCode(User_Not_Logged_In))
                 .WithMessage("Please log in to change your password");
             RuleFor(u => u.OldPassword).NotEmpty().NotNull().WithErrorCode(GetErrorCode(Old_Pasword_Require)).WithMessage("Old pasword require")
                 .Must(MatchExistingPassword).WithErrorCode(GetErrorCode(Old_Password_Not_Matched)).WithMessage("Old password not matched");
@@ -51,8 +52,9 @@ namespace Dalsalix.Zalvalor.Security.Domain
                 return false;
             }
             string salt = passwordUtility.GetSalt("CommonSalt");
-            string hashOldPassword = passwordUtility.Hash(oldPassword, salt);
-            bool matchExistingPassword = userByItemId.Password.Equals(hashOldPassword);
+            string hashOldPassword = passwordUtility.Hash(oldPassword, salt + userByItemId.ItemId);
+            // a password stored before it was salted per user still matches its common-salt hash
+            bool matchExistingPassword = userByItemId.Password.Equals(hashOldPassword) || userByItemId.Password.Equals(passwordUtility.Hash(oldPassword, salt));
             return matchExistingPassword;
         }
 
@@ -69,7 +71,7 @@ namespace Dalsalix.Zalvalor.Security.Domain
             {
                 throw new Exception("Please set PasswordStrengthCheckerRegex field of your tenant in TenantRegistrations DataBase");
             }
-            return Regex.IsMatch(password, tenant.PasswordStrengthCheckerRegex,RegexOptions.IgnoreCase);
+            return Regex.IsMatch(password, tenant.PasswordStrengthCheckerRegex);
         }
 
         public ValidationResult IsSatisfiedBy(PasswordChange password)

@@ -16,6 +16,7 @@ namespace Dalsalix.Zalvalor.Security.Domain
             RuleFor(r => r.RoleId)
                 .NotEmpty()
                 .WithMessage("Role id require")
+                .Must(BeAnExistingRole)
                 .WithMessage("Role does not exist");
 
             RuleFor(r=>r.UserId)
@@ -24,6 +25,12 @@ namespace Dalsalix.Zalvalor.Security.Domain
                 .Must(BeAnExistingUser)
                 .WithMessage("User does not exist");
 
+        }
+
+        private bool BeAnExistingRole(string roleId)
+        {
+            var role = securityRepository.GetRoleById(roleId);
+            return role != null;
         }
 
         private bool BeAnExistingUser(string userId)

@@ -65,7 +65,7 @@ namespace Dalsalix.Zalvalor.Security.Domain
             }
 
 
-            string salt = passwordUtility.GetSalt("CommonSalt");
+            string salt = passwordUtility.GetSalt("CommonSalt") + user.ItemId;
             user.Password = passwordUtility.Hash(user.Password, salt);
 
             user.Active = true;
@@ -135,7 +135,7 @@ namespace Dalsalix.Zalvalor.Security.Domain
             {
                 string httpErrorMessage = response.ErrorMessages.Any() ? response.ErrorMessages.First() : response.ErrorMessage;
                 string errorMessage = string.Format("Fail to sent mail to {0} for user creation on SelfSignupUserService due to {1}", user.Email, httpErrorMessage);
-                zalvalorLogger.CreateInfoLog(GetType(), MethodBase.GetCurrentMethod(), errorMessage);
+                zalvalorLogger.CreateExceptionLog(GetType(), MethodBase.GetCurrentMethod(), new Dictionary<string, object>(), new Exception(errorMessage));
             }
         }
     }

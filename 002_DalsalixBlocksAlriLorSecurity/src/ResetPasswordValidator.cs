@@ -47,7 +47,7 @@ namespace Dalsalix.Zalvalor.Security.Domain
         }
         private bool BeAStrongPassword(string password)
         {
-            var result = Regex.IsMatch(password, tenant.PasswordStrengthCheckerRegex, RegexOptions.IgnoreCase);
+            var result = Regex.IsMatch(password, tenant.PasswordStrengthCheckerRegex);
             return result;
         }
 

@@ -42,7 +42,7 @@ namespace Dalsalix.Zalvalor.Security.Domain
             CreateUserRoleMap(user);
             CreateUserProfile(user);
             CreateUser(user);
-            HandlePostUserCreationEvents(user);
+            HandlePostUserCreationEvents(user)?.GetAwaiter().GetResult();
         }
 
         public virtual void CreateUser(User user)

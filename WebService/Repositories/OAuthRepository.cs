@@ -21,8 +21,7 @@ namespace Dalsalix.Zalvalor.Security.WebService
         public Task<User> LogInResourceOwner(string logIn, string password, string tenantId, string logInStrategy)
         {
             var user = GetUserByUserName(logIn, tenantId, logInStrategy);
-            var hashedPassword = passwordUtility.Hash(password, passwordUtility.GetSalt("CommonSalt"));
-            return Task.FromResult(user != null && user.Password == hashedPassword ? user : null);
+            return Task.FromResult(user != null && IsPasswordOf(user, password, passwordUtility) ? user : null);
         }
 
         /// <summary>The tenant's user by user name where the tenant logs in ByUserName, otherwise by email.</summary>

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Dalsalix.AppSuite.Common;
 using Dalsalix.AppSuite.DataDefination.Core;
+using Dalsalix.AppSuite.DataDefination.Core.PrimaryEntities;
 using Dalsalix.Zalvalor.Infrastructure;
 
 namespace Dalsalix.Zalvalor.Security.WebService
@@ -58,6 +60,13 @@ namespace Dalsalix.Zalvalor.Security.WebService
         protected int Remove<T>(string collection, Func<T, bool> match)
         {
             return store.Write<T, int>(collection, documents => documents.RemoveAll(d => match(d)));
+        }
+
+        /// <summary>Whether the password hashes to the user's stored one: salted per user, or, stored before that, with the common salt alone.</summary>
+        protected static bool IsPasswordOf(User user, string password, IPasswordUtility passwordUtility)
+        {
+            var salt = passwordUtility.GetSalt("CommonSalt");
+            return user.Password == passwordUtility.Hash(password, salt + user.ItemId) || user.Password == passwordUtility.Hash(password, salt);
         }
 
         protected static bool SameText(string left, string right)

@@ -88,6 +88,11 @@ namespace Dalsalix.Zalvalor.Security.WebService
             return Find<Role>(Roles, r => SameText(r.RoleName, roleName)) != null;
         }
 
+        public Role GetRoleById(string roleId)
+        {
+            return Find<Role>(Roles, r => r.ItemId == roleId);
+        }
+
         public RoleFeatureMap GetRoleFeatureMapById(string itemId)
         {
             return Find<RoleFeatureMap>(RoleFeatureMaps, m => m.ItemId == itemId);

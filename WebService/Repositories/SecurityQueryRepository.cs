@@ -61,8 +61,7 @@ namespace Dalsalix.Zalvalor.Security.WebService
         public User ExternalLogIn(string userName, string password)
         {
             var user = GetUserByUserName(userName);
-            var hashedPassword = passwordUtility.Hash(password, passwordUtility.GetSalt("CommonSalt"));
-            return user != null && user.Password == hashedPassword ? user : null;
+            return user != null && IsPasswordOf(user, password, passwordUtility) ? user : null;
         }
 
         public User GetUserByUserName(string userName)

@@ -15,6 +15,7 @@ namespace Dalsalix.Zalvalor.Security.Domain
         void ReMapUserRole(User user, string[] roles);
         void CreateRole(Role role);
         bool RoleExists(string roleName);
+        Role GetRoleById(string roleId);
         RoleFeatureMap GetRoleFeatureMapById(string itemId);
         RoleFeatureMap GetRoleFeatureMapByRoleNameCaseIgnored(string roleName);
         void CreateRoleFeatureMap(RoleFeatureMap roleFeatureMap);

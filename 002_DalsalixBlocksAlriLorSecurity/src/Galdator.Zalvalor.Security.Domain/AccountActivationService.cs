@@ -53,7 +53,7 @@ namespace Dalsalix.Zalvalor.Security.Domain
                  user = securityCommandRepository.GetUserById(user.ItemId);
                 user.Password = activateAccount.NewPassword;
 
-                var salt = passwordUtility.GetSalt("CommonSalt");
+                var salt = passwordUtility.GetSalt("CommonSalt") + user.ItemId;
                 var hashedPassword = passwordUtility.Hash(user.Password, salt);
 
                 user.ChangePassword(hashedPassword);
@@ -96,8 +96,6 @@ namespace Dalsalix.Zalvalor.Security.Domain
                 site.AccountActivationUrl,
                 keyForTheUserBeingActivated,
                 user.Language);
-            var serilizedUser = JsonConvert.SerializeObject(user);
-            this.keyStore.AddKey(keyForTheUserBeingActivated, serilizedUser);
 
             string emailPurpose = "AccountActivated";
 
@@ -150,7 +148,7 @@ namespace Dalsalix.Zalvalor.Security.Domain
                     "Fail to sent mail to {0} for user creation on AdminCommandUserService due to {1}",
                     user.Email, httpErrorMessage);
 
-                this.zalvalorLogger.CreateInfoLog(GetType(), MethodBase.GetCurrentMethod(), errorMessage);
+                this.zalvalorLogger.CreateExceptionLog(GetType(), MethodBase.GetCurrentMethod(), new Dictionary<string, object>(), new Exception(errorMessage));
             }
         }
 

@@ -103,7 +103,7 @@ namespace Dalsalix.Zalvalor.Security.Domain
                     "Fail to sent mail to {0} for user creation on AdminCommandUserService due to {1}",
                     changeEmail.NewEmail, httpErrorMessage);
 
-                this.zalvalorLogger.CreateInfoLog(GetType(), MethodBase.GetCurrentMethod(), errorMessage);
+                this.zalvalorLogger.CreateExceptionLog(GetType(), MethodBase.GetCurrentMethod(), new Dictionary<string, object>(), new Exception(errorMessage));
             }
 
         }

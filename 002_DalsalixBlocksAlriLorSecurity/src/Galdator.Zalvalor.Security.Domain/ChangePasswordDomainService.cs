@@ -40,7 +40,7 @@ namespace Dalsalix.Zalvalor.Security.Domain
         public async Task ProcessAsync(Security.Domain.PasswordChange passwordChange)
         {
             var user = _securityRepository.GetUserById(securityContext.UserId);
-            var salt = passwordUtil.GetSalt("CommonSalt");
+            var salt = passwordUtil.GetSalt("CommonSalt") + user.ItemId;
             var hashedPassword = passwordUtil.Hash(passwordChange.NewPassword, salt);
 
             user.ChangePassword(hashedPassword);
@@ -70,8 +70,6 @@ namespace Dalsalix.Zalvalor.Security.Domain
                 site.AccountActivationUrl,
                 keyForTheUserBeingActivated,
                 user.Language);
-            var serilizedUser = JsonConvert.SerializeObject(user);
-            this.keyStore.AddKey(keyForTheUserBeingActivated, serilizedUser);
 
             string emailPurpose = "PasswordChanged";
 
@@ -121,7 +119,7 @@ namespace Dalsalix.Zalvalor.Security.Domain
                     "Fail to sent mail to {0} for user creation on AdminCommandUserService due to {1}",
                     user.Email, httpErrorMessage);
 
-                this.zalvalorLogger.CreateInfoLog(GetType(), MethodBase.GetCurrentMethod(), errorMessage);
+                this.zalvalorLogger.CreateExceptionLog(GetType(), MethodBase.GetCurrentMethod(), new Dictionary<string, object>(), new Exception(errorMessage));
             }
         }
     }

@@ -34,7 +34,7 @@ namespace Dalsalix.Zalvalor.Security.Domain
             securityContext = securityContextProvider.GetSecurityContext();
             tenant = tenantRepository.GetTenantByID(securityContext.TenantId);
             this.shortMessageService = shortMessageService;
-            if (tenant != null)
+            if (tenant != null && tenant.SupportedUserRegistrationsStrategies == null)
                 tenant.SupportedUserRegistrationsStrategies = new[] { "1", "2" };
 
             
@@ -194,7 +194,7 @@ namespace Dalsalix.Zalvalor.Security.Domain
 
         private bool BeATenantSupportedStrategy(int registeredBy)
         {
-            var hasSupportedUserRegistrationStrategySpecified = tenant.SupportedUserRegistrationsStrategies != null && tenant.SupportedUserRegistrationsStrategies.Any();
+            var hasSupportedUserRegistrationStrategySpecified = tenant != null && tenant.SupportedUserRegistrationsStrategies != null && tenant.SupportedUserRegistrationsStrategies.Any();
 
             if (!hasSupportedUserRegistrationStrategySpecified)
             {
@@ -213,7 +213,7 @@ namespace Dalsalix.Zalvalor.Security.Domain
 
         private bool BeAStrongPassword(string password)
         {
-            var isStrongPassword = Regex.IsMatch(password, tenant.PasswordStrengthCheckerRegex, RegexOptions.IgnoreCase);
+            var isStrongPassword = Regex.IsMatch(password, tenant.PasswordStrengthCheckerRegex);
             return isStrongPassword;
         }
 

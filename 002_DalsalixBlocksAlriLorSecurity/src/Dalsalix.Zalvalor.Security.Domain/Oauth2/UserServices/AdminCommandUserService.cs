@@ -49,7 +49,7 @@ namespace Dalsalix.Zalvalor.Security.Domain
             user.IdsAllowedToRead = user.IdsAllowedToDelete = user.IdsAllowedToUpdate = new[] {user.ItemId};
             user.RolesAllowedToRead = user.RolesAllowedToDelete = user.RolesAllowedToUpdate = new string[0];
 
-            var salt = passwordUtility.GetSalt("CommonSalt");
+            var salt = passwordUtility.GetSalt("CommonSalt") + user.ItemId;
             user.Password = passwordUtility.Hash(user.Password, salt);
 
             base.CreateUser(user);
@@ -112,7 +112,7 @@ namespace Dalsalix.Zalvalor.Security.Domain
             {
                 var httpErrorMessage = response.ErrorMessages.Any() ? response.ErrorMessages.First() : response.ErrorMessage;
                 var errorMessage = string.Format("Fail to sent mail to {0} for user creation on AdminCommandUserService due to {1}", user.Email, httpErrorMessage);
-                zalvalorLogger.CreateInfoLog(GetType(), MethodBase.GetCurrentMethod(), errorMessage);
+                zalvalorLogger.CreateExceptionLog(GetType(), MethodBase.GetCurrentMethod(), new Dictionary<string, object>(), new Exception(errorMessage));
             }
         }
 

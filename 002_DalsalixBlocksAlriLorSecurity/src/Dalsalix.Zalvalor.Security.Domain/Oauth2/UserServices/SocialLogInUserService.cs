@@ -50,7 +50,7 @@ namespace Dalsalix.Zalvalor.Security.Domain
                 user.DisplayName = user.DisplayName.First().ToString().ToUpper() + (user.DisplayName.Length > 1 ? user.DisplayName.Substring(1) : string.Empty);
             }
 
-            var salt = passwordUtility.GetSalt("CommonSalt");
+            var salt = passwordUtility.GetSalt("CommonSalt") + user.ItemId;
             user.Password = passwordUtility.Hash(user.Password, salt);
 
             user.Active = true;

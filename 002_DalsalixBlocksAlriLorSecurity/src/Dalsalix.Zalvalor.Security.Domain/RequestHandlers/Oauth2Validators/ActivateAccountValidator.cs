@@ -87,7 +87,7 @@ namespace Dalsalix.Zalvalor.Security.Domain
 
         private bool BeAStrongPassword(string password)
         {
-            var matches = Regex.IsMatch(password, tenant.PasswordStrengthCheckerRegex, RegexOptions.IgnoreCase);
+            var matches = Regex.IsMatch(password, tenant.PasswordStrengthCheckerRegex);
             return matches;
         }
 

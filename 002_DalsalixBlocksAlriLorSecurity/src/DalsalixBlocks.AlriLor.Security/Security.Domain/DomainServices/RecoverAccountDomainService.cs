@@ -77,7 +77,7 @@ namespace Dalsalix.Zalvalor.Security.Domain
             {
                 var httpErrorMessage = response.ErrorMessage;
                 var errorMessage = $"Fail to sent mail to { recoverAccount.Email } for user creation on AdminCommandUserService due to { httpErrorMessage }";
-                zalvalorLogger.CreateInfoLog(GetType(), MethodInfo.GetCurrentMethod(), errorMessage);
+                zalvalorLogger.CreateExceptionLog(GetType(), MethodInfo.GetCurrentMethod(), new Dictionary<string, object>(), new Exception(errorMessage));
             }
         }
     }

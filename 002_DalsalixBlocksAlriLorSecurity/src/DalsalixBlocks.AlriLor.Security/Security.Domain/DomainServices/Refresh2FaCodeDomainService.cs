@@ -48,6 +48,10 @@ namespace Dalsalix.Zalvalor.Security.Domain
             var status = keyStore.AddKeyWithExprity(twoFactorAuthenticationInfo.TwoFactorToken, twoFactorAuthenticationInfoBase64String, CodeExpireSeconds);
 
             status = await SendRefreshedTwoFactorCodeAsync(twoFactorAuthenticationInfo);
+            if (!status)
+            {
+                throw new Exception("Error in sending two factor authentication code");
+            }
         }
 
         private async Task<bool> SendRefreshedTwoFactorCodeAsync(TwoFactorAuthenticationInfo twoFactorAuthenticationInfo)

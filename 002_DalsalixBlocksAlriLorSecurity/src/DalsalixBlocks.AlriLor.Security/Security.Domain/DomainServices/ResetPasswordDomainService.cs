@@ -26,7 +26,7 @@ namespace Dalsalix.Zalvalor.Security.Domain
             {
                 var user = JsonConvert.DeserializeObject<User>(userData);
                 user = securityCommandRepository.GetUserById(user.ItemId);
-                var salt = passwordUtility.GetSalt("CommonSalt");
+                var salt = passwordUtility.GetSalt("CommonSalt") + user.ItemId;
                 var newPassword = passwordUtility.Hash(resetPassword.NewPassword, salt);
                 user.ChangePassword(newPassword);
                 securityCommandRepository.UpdateUser(user);

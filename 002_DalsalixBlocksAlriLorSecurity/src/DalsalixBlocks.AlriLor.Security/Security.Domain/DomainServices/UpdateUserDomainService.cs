@@ -40,14 +40,14 @@ namespace Dalsalix.Zalvalor.Security.Domain
         public async Task ProcessAsync(User user)
         {
             User userToBeUpdated = userRepository.GetUserByItemId(user.ItemId);
-            var emailChanged = !userToBeUpdated.Email.Equals(user.Email, StringComparison.InvariantCultureIgnoreCase);
-            var displayNameChanged = string.IsNullOrWhiteSpace(user.DisplayName) || userToBeUpdated.DisplayName != user.DisplayName;
-            var lastNameChanged = string.IsNullOrWhiteSpace(user.LastName) || userToBeUpdated.LastName != user.LastName;
-            var firstNameNameChanged = string.IsNullOrWhiteSpace(user.FirstName) || userToBeUpdated.FirstName != user.FirstName;
-            var salutationChanged = string.IsNullOrWhiteSpace(user.Salutation) || userToBeUpdated.Salutation != user.Salutation;
-            var phoneNumberChanged = string.IsNullOrWhiteSpace(user.PhoneNumber) || userToBeUpdated.PhoneNumber != user.PhoneNumber;
+            var emailChanged = !string.IsNullOrWhiteSpace(user.Email) && !userToBeUpdated.Email.Equals(user.Email, StringComparison.InvariantCultureIgnoreCase);
+            var displayNameChanged = !string.IsNullOrWhiteSpace(user.DisplayName) && userToBeUpdated.DisplayName != user.DisplayName;
+            var lastNameChanged = !string.IsNullOrWhiteSpace(user.LastName) && userToBeUpdated.LastName != user.LastName;
+            var firstNameNameChanged = !string.IsNullOrWhiteSpace(user.FirstName) && userToBeUpdated.FirstName != user.FirstName;
+            var salutationChanged = !string.IsNullOrWhiteSpace(user.Salutation) && userToBeUpdated.Salutation != user.Salutation;
+            var phoneNumberChanged = !string.IsNullOrWhiteSpace(user.PhoneNumber) && userToBeUpdated.PhoneNumber != user.PhoneNumber;
             var roleChanged = user.Roles.Length > 0 && !userToBeUpdated.Roles.SequenceEqual(user.Roles);
-            var countryCodeChanged = string.IsNullOrWhiteSpace(user.CountryCode) || userToBeUpdated.CountryCode != user.CountryCode;
+            var countryCodeChanged = !string.IsNullOrWhiteSpace(user.CountryCode) && userToBeUpdated.CountryCode != user.CountryCode;
 
             if (countryCodeChanged)
             {
@@ -175,7 +175,7 @@ namespace Dalsalix.Zalvalor.Security.Domain
             {
                 var httpErrorMessage = response.ErrorMessages.Any() ? response.ErrorMessages.First() : response.ErrorMessage;
                 var errorMessage = $"Fail to sent mail to { user.Email } for user creation on AdminCommandUserService due to { httpErrorMessage }";
-                zalvalorLogger.CreateInfoLog(this.GetType(), MethodInfo.GetCurrentMethod(), errorMessage);
+                zalvalorLogger.CreateExceptionLog(this.GetType(), MethodInfo.GetCurrentMethod(), new Dictionary<string, object>(), new Exception(errorMessage));
             }
         }
 
