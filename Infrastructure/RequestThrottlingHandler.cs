@@ -24,6 +24,7 @@ namespace Dalsalix.Zalvalor.Infrastructure
     public class RequestThrottlingHandler : IRequestThrottlingHandler
     {
         private const int LockExpireSeconds = 3600;
+        private static readonly object RetrySync = new object();
         private readonly string tenantId;
         private readonly string siteId;
         private readonly string requester;
@@ -64,11 +65,14 @@ namespace Dalsalix.Zalvalor.Infrastructure
         public string Retry(ThrottlingPurposes purpose, string userName, string additionalValue)
         {
             var key = LockKey(purpose, userName);
-            var throttlingLock = Read(key) ?? new ThrottlingLock { LockId = Guid.NewGuid().ToString("n") };
-            throttlingLock.RetryCount++;
-            throttlingLock.AdditionalValue = additionalValue;
-            Save(key, throttlingLock);
-            return throttlingLock.LockId;
+            lock (RetrySync)
+            {
+                var throttlingLock = Read(key) ?? new ThrottlingLock { LockId = Guid.NewGuid().ToString("n") };
+                throttlingLock.RetryCount++;
+                throttlingLock.AdditionalValue = additionalValue;
+                Save(key, throttlingLock);
+                return throttlingLock.LockId;
+            }
         }
 
         public int GetRetryCount(ThrottlingPurposes purpose, string userName)

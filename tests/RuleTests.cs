@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 using Dalsalix.Zalvalor.Infrastructure;
 
@@ -55,6 +56,8 @@ namespace Dalsalix.Zalvalor.Security.Tests
             Assert.Equal(2, handler.GetRetryCount(ThrottlingPurposes.LogIn, "ada"));
             Assert.Equal("CAPTCH", handler.GetAdditionalValue(ThrottlingPurposes.LogIn, "ada"));
             Assert.Equal(lockId, handler.Retry(ThrottlingPurposes.LogIn, "ada", "AGAIN1"));
+            Parallel.For(0, 50, i => RequestThrottlingHandler.CreateInline("tenant", "site", "ada", keyStore).Retry(ThrottlingPurposes.LogIn, "ada", "AGAIN1"));
+            Assert.Equal(53, handler.GetRetryCount(ThrottlingPurposes.LogIn, "ada"));
 
             Assert.True(handler.IsLocked(lockId));
             Assert.True(handler.UpdateLock(lockId, "NEWONE"));

@@ -142,6 +142,14 @@ namespace Dalsalix.Zalvalor.Security.Tests
                 Assert.Equal(HttpStatusCode.OK, service.LogIn("twofactor", password, "device_token", deviceToken).Status);
                 Assert.Equal("invalid_two_factor_token", service.Token("grant_type", "authenticate_two_factor_code", "two_factor_token", twoFactorToken,
                     "two_factor_code", "000000").Error);
+
+                twoFactorToken = (string)JObject.Parse((string)service.LogIn("twofactor", password).Body["error_description"])["TwoFactorToken"];
+                for (var attempt = 0; attempt < 3; attempt++)
+                {
+                    service.Token("grant_type", "authenticate_two_factor_code", "two_factor_token", twoFactorToken, "two_factor_code", "x");
+                }
+                Assert.Equal("invalid_two_factor_token", service.Token("grant_type", "authenticate_two_factor_code", "two_factor_token", twoFactorToken,
+                    "two_factor_code", service.SmsCode("+4915112345678")).Error);
             }
             finally
             {
@@ -155,14 +163,29 @@ namespace Dalsalix.Zalvalor.Security.Tests
             var logIn = service.LogIn("admin", "Admin#2026");
             var refreshToken = (string)logIn.Body["refresh_token"];
 
-            Assert.Equal("refresh_token_is_not_issued_for_current_site",
+            Assert.Equal("invalid_client",
                 service.Token("grant_type", "refresh_token", "refresh_token", refreshToken, "client_id", "another-tenant").Error);
             var refreshed = service.Token("grant_type", "refresh_token", "refresh_token", refreshToken, "client_id", ServiceFixture.TenantId);
             Assert.Equal(HttpStatusCode.OK, refreshed.Status);
             Assert.True((bool)service.Query("IsLoggedIn", (string)refreshed.Body["access_token"], new { }).Body["IsSuccess"]);
+            Assert.Equal("invalid_grant", service.Token("grant_type", "refresh_token", "refresh_token", refreshToken, "client_id", ServiceFixture.TenantId).Error);
 
+            refreshToken = (string)refreshed.Body["refresh_token"];
             Assert.True((bool)service.Query("LogOut", (string)logIn.Body["access_token"], new { RefreshToken = refreshToken }).Body["Status"]);
             Assert.Equal("invalid_grant", service.Token("grant_type", "refresh_token", "refresh_token", refreshToken, "client_id", ServiceFixture.TenantId).Error);
+
+            var site = TenantRepository.Current.GetSiteByHostName("localhost");
+            refreshToken = (string)service.LogIn("admin", "Admin#2026").Body["refresh_token"];
+            site.TenantId = "another-tenant";
+            try
+            {
+                Assert.Equal("refresh_token_is_not_issued_for_current_site",
+                    service.Token("grant_type", "refresh_token", "refresh_token", refreshToken, "client_id", "another-tenant").Error);
+            }
+            finally
+            {
+                site.TenantId = ServiceFixture.TenantId;
+            }
         }
     }
 }

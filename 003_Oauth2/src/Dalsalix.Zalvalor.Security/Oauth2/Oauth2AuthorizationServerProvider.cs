@@ -50,12 +50,19 @@ namespace Dalsalix.Zalvalor.Security.Oauth2
             }
 
             var origin = context.OwinContext.Request.Headers.Get("Origin");
-            var hostName = new Uri(origin).Host;
+            Uri originUri;
+            var hostName = Uri.TryCreate(origin, UriKind.Absolute, out originUri) ? originUri.Host : origin;
             var siteInfo = this.tenantRepository.GetSiteByHostName(hostName);
             if (siteInfo == null)
             {
                 var message = string.Format("Site '{0}' is not registered in the system.", hostName);
                 context.SetError("site_is_not_registered", message);
+                return Task.FromResult(0);
+            }
+
+            if (!string.IsNullOrEmpty(clientId) && clientId != siteInfo.TenantId)
+            {
+                context.SetError("invalid_client", "Client id is not the one of the site");
                 return Task.FromResult(0);
             }
 
@@ -266,7 +273,7 @@ namespace Dalsalix.Zalvalor.Security.Oauth2
 
         public override Task GrantRefreshToken(OAuthGrantRefreshTokenContext context)
         {
-            var originalClient = context.OwinContext.Get<string>("as:client_id");
+            var originalClient = context.Ticket.Identity.FindFirst("tenant_id").Value;
 
             if (originalClient != context.ClientId)
             {
@@ -379,7 +386,7 @@ namespace Dalsalix.Zalvalor.Security.Oauth2
             identity.AddClaim(new Claim("user_name", userName));
             identity.AddClaim(new Claim("email", email.ToLower()));
             identity.AddClaim(new Claim("phone_number", string.IsNullOrWhiteSpace(phoneNumber) ? string.Empty : phoneNumber.ToLower()));
-            identity.AddClaim(new Claim("language", "EN"));
+            identity.AddClaim(new Claim("language", language ?? "EN"));
             identity.AddClaim(new Claim("user_loggedin", Convert.ToString(userLoggedIn)));
             identity.AddClaim(new Claim(ClaimTypes.Name, sub));
 
@@ -436,6 +443,13 @@ namespace Dalsalix.Zalvalor.Security.Oauth2
 
             if (!twoFactorAuthenticationInfo.TwoFactorCode.Equals(twoFactorCode))
             {
+                var throttleHandler = RequestThrottlingHandler.CreateInline(info.TenantId, info.ItemId, twoFactorToken, this.keyStore);
+                throttleHandler.Retry(ThrottlingPurposes.TwoFactorAuthentication, twoFactorToken, string.Empty);
+                if (throttleHandler.GetRetryCount(ThrottlingPurposes.TwoFactorAuthentication, twoFactorToken) > 2)
+                {
+                    this.keyStore.RemoveKey(twoFactorToken);
+                }
+
                 context.SetError("two_factor_code_missmatched",
                     "two_factor_code_missmatched");
                 return Task.FromResult<object>(null);

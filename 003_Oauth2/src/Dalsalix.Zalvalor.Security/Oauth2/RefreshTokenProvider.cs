@@ -5,7 +5,7 @@ using Dalsalix.Zalvalor.Infrastructure;
 
 namespace Dalsalix.Zalvalor.Security.Oauth2
 {
-    /// <summary>Keeps each refresh token as a key-store key holding its protected ticket, and records it per user and session.</summary>
+    /// <summary>Keeps each refresh token as a key-store key holding its protected ticket, and records it per user and session; a token is used once.</summary>
     public class RefreshTokenProvider : IAuthenticationTokenProvider
     {
         private const int RefreshTokenExpireInMinutes = 14 * 24 * 60;
@@ -38,6 +38,7 @@ namespace Dalsalix.Zalvalor.Security.Oauth2
             if (protectedTicket != null)
             {
                 context.DeserializeTicket(protectedTicket);
+                keyStore.RemoveKey(context.Token);
             }
             return Task.CompletedTask;
         }
