@@ -23,6 +23,11 @@ namespace GetUsersExample
             };
             tokenRequest.Headers.Add("Origin", "http://localhost");
             var tokenResponse = await new HttpClient().SendAsync(tokenRequest);
+            if (!tokenResponse.IsSuccessStatusCode)
+            {
+                Console.WriteLine("{0} {1}", (int)tokenResponse.StatusCode, await tokenResponse.Content.ReadAsStringAsync());
+                return;
+            }
             var token = await tokenResponse.Content.ReadFromJsonAsync<Dictionary<string, object>>();
 
             var securityClientService = new SecurityClientService(new HttpWebClient(token["access_token"].ToString()), new ConsoleLogger());

@@ -97,7 +97,11 @@ namespace Dalsalix.Zalvalor.Security.QueryHandlers
         {
             if (appFeatures == null)
             {
-                RebuildAppFeatureCache();
+                var errorMessages = RebuildAppFeatureCache();
+                if (errorMessages.Any())
+                {
+                    throw new InvalidOperationException(string.Join(" ", errorMessages));
+                }
             }
             return appFeatures;
         }

@@ -42,6 +42,10 @@ namespace Dalsalix.Zalvalor.Security.QueryHandlers.QueryHandlers
             var userData = keyStore.GetValue(query.ActivateAccountCode);
             User userInstance = JsonConvert.DeserializeObject<User>(userData);
             userInstance = this.userRepository.GetUserByItemId(userInstance.ItemId);
+            if (userInstance == null)
+            {
+                return new ActivateAccountCodeCheckQueryResponse { CodeValid = false, CurrentCountryCode = string.Empty, CurrentPhoneNumber = string.Empty, RecoverAccountCode = query.ActivateAccountCode };
+            }
 
             Tenant tenant = this.tenantRepository.GetTenantByID(userInstance.TenantId);
             queryResponse.PhoneNumberRequire = tenant != null && tenant.TwoFactorEnabled;
