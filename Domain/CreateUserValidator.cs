@@ -4,6 +4,7 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using FluentValidation;
 using FluentValidation.Results;
+using Dalsalix.AppSuite.Common;
 using Dalsalix.AppSuite.DataDefination.Core.PrimaryEntities;
 using Dalsalix.AppSuite.Logger;
 using Dalsalix.Zalvalor.Infrastructure;
@@ -61,7 +62,7 @@ namespace Dalsalix.Zalvalor.Security.Domain
                 .NotNull()
                 .WithMessage("Password require")
                 .Must(BeAStrongPassword)
-                .When(u => u.RegisteredBy == 2)
+                .When(u => u.RegisteredBy == (int)RegisteredBy.SelfSignUp)
                 .WithMessage("Password weak. Ensure at least one lower and upper case letter, one special character, one digit and minimum 8 characters length");
 
             RuleFor(u => u.Email)
@@ -92,7 +93,7 @@ namespace Dalsalix.Zalvalor.Security.Domain
                 .Must(HaveSomeRoles).WithMessage("User should have at least one or more roles")
                 .Must(NotContainAnonymousRole).WithMessage("User should not have anonymous role")
                 .Must(NotContainSuperAdminRole).WithMessage("User should not have superadmin role")
-                .When(u => u.RegisteredBy.Equals(1));
+                .When(u => u.RegisteredBy.Equals((int)RegisteredBy.AdminCommand));
 
             if (tenant != null && tenant.TwoFactorEnabled)
             {
@@ -103,7 +104,7 @@ namespace Dalsalix.Zalvalor.Security.Domain
                     .WithMessage("Country code require")
                     .Must(BeAValidCountryCode)
                     .WithMessage("Country code is not valid")
-                    .When(u => !string.IsNullOrWhiteSpace(u.PhoneNumber) && u.RegisteredBy.Equals(1));
+                    .When(u => !string.IsNullOrWhiteSpace(u.PhoneNumber) && u.RegisteredBy.Equals((int)RegisteredBy.AdminCommand));
 
                 RuleFor(u => u.PhoneNumber)
                     .MustAsync(async (phoneNumber, cancelT) => 
@@ -118,7 +119,7 @@ namespace Dalsalix.Zalvalor.Security.Domain
                     })
                     .WithMessage("Phone number is invalid")
                     .WithErrorCode(GetErrorCode(Phone_Number_Invalid))
-                    .When(u => !string.IsNullOrWhiteSpace(u.PhoneNumber) && u.RegisteredBy.Equals(1));
+                    .When(u => !string.IsNullOrWhiteSpace(u.PhoneNumber) && u.RegisteredBy.Equals((int)RegisteredBy.AdminCommand));
             }
             
 
